@@ -19,6 +19,9 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
+/// Progresso de uma etapa: texto para a tela, quanto foi feito e o total (bytes ou itens).
+public delegate void Progresso(string texto, long feito, long total);
+
 /// Baixa do servidor só o que falta e confere tudo por SHA-256.
 public sealed class Atualizador {
     /// <summary>

@@ -38,7 +38,7 @@ public sealed class Manifest
     }
     public static Manifest Ler(byte[] dados, byte[] assinatura)
     {
-        using (var r = new RSACng())
+        using (var r = RSA.Create())
         {
             r.ImportParameters(new RSAParameters { Modulus = ChavePublica.Modulo, Exponent = ChavePublica.Expoente });
             // The signature is verified on the raw bytes before decoding, so nothing from an

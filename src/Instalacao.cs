@@ -55,7 +55,7 @@ public static class Instalacao
     {
         try
         {
-            byte[] b = File.ReadAllBytes(Process.GetCurrentProcess().MainModule.FileName);
+            byte[] b = File.ReadAllBytes(System.Reflection.Assembly.GetEntryAssembly().Location);
             int f = b.Length;
             if (f < 12 || Encoding.ASCII.GetString(b, f - 8, 8) != "MTURL001")
             {
@@ -88,7 +88,7 @@ public static class Instalacao
     {
         string full = Path.GetFullPath(pasta.Trim().Trim('"'));
 
-        pasta = full.TrimEnd('\\');
+        pasta = full.TrimEnd(Path.DirectorySeparatorChar);
 
         bool ja = EhInstalacao(pasta) || File.Exists(Path.Combine(pasta, "launcher_cache.txt"));
 
@@ -97,8 +97,8 @@ public static class Instalacao
             pasta = Path.Combine(pasta, "MU Traves");
         }
 
-        string raiz = Path.GetFullPath(Path.Combine(Dados, "..")).TrimEnd('\\') + '\\';
-        if ((pasta + "\\").StartsWith(raiz, StringComparison.OrdinalIgnoreCase) ||
+        string raiz = Path.GetFullPath(Path.Combine(Dados, "..")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        if ((pasta + Path.DirectorySeparatorChar).StartsWith(raiz, StringComparison.OrdinalIgnoreCase) ||
             File.Exists(Path.Combine(pasta, "..", "manifest.sig")))
         {
             throw new InvalidOperationException(L.T("Escolha uma pasta fora do pacote de instalação."));
@@ -139,7 +139,7 @@ public static class Instalacao
         PrimeiraVez(pasta);
 
         // O desinstalador é a cópia do próprio Setup com /desinstalar
-        string origem = Process.GetCurrentProcess().MainModule.FileName;
+        string origem = System.Reflection.Assembly.GetEntryAssembly().Location;
         string des = Path.Combine(pasta, Desinstalador);
         if (!String.Equals(origem, des, StringComparison.OrdinalIgnoreCase))
         {
@@ -194,11 +194,10 @@ public static class Instalacao
         }
     }
 
-    /// <summary>Atalho .lnk via WScript.Shell (COM), sem assembly extra.</summary>
+    /// <summary>Atalho .lnk via WScript.Shell (COM).</summary>
     private static void Atalho(string lnk, string alvo, string pasta)
     {
-        Type t = Type.GetTypeFromProgID("WScript.Shell");
-        dynamic sh = Activator.CreateInstance(t);
+        dynamic sh = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         dynamic a = sh.CreateShortcut(lnk);
 
         a.TargetPath = alvo;

@@ -245,7 +245,7 @@ internal static class ProgramaInstalador {
             else if (a.Equals("/iniciar", StringComparison.OrdinalIgnoreCase)) iniciar = true;
         }
 
-        string exe = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+        string exe = System.Reflection.Assembly.GetEntryAssembly().Location;
         string aqui = System.IO.Path.GetDirectoryName(exe);
         string logArq = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "MuTraves_Instalador.log");
         // Every log line gets a timestamp; write failures are swallowed so logging cannot stop the

@@ -90,9 +90,9 @@ public sealed class Atualizador {
 
     /// Apaga do jogo o que saiu do manifest. Devolve quantos apagou.
     public int RemoverObsoletos(Manifest m) {
-        // The trailing backslash makes the prefix test below reject a sibling such as "C:\Game2"
+        // The trailing separator makes the prefix test below reject a sibling such as "C:\Game2"
         // when the root is "C:\Game".
-        string raiz = Path.GetFullPath(Destino).TrimEnd('\\') + "\\";
+        string raiz = Path.GetFullPath(Destino).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         HashSet<string> atuais = new HashSet<string>(
             m.Itens.Select(delegate(ItemManifest i) { return i.Caminho.Replace('\\', '/'); }),
             StringComparer.OrdinalIgnoreCase);
@@ -426,7 +426,7 @@ public sealed class Atualizador {
                         ItemManifest it2 = grupos[k][0];
                         // Only the first group resumes; later groups in the span start at their
                         // own offset.
-                        long pula = (k == j) ? n : 0;
+                        long pula = (it2 == ini) ? n : 0;
                         // Discards the gap bytes between the previous object and this one.
                         Pular(rs, it2.Deslocamento + pula - lido, buf);
                         lido = it2.Deslocamento + pula;
@@ -435,7 +435,7 @@ public sealed class Atualizador {
                         long s = it2.Transporte - pula;
                         // Append continues a resumed object; later groups rewrite their .obj from
                         // scratch.
-                        using (FileStream fs = new FileStream(objN, k == j ? FileMode.Append : FileMode.Create,
+                        using (FileStream fs = new FileStream(objN, it2 == ini ? FileMode.Append : FileMode.Create,
                                                               FileAccess.Write, FileShare.None, 1 << 20)) {
                             long pulado = pula;
                             while (s > 0) {

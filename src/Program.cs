@@ -190,6 +190,7 @@ public static class ConfigJogo
     /// Perfil setter and ValorDoPerfil both read it, so rows and names must stay aligned.
     /// </summary>
     static readonly int[,] K_PERFIL = { { 1, 0, 1, 0, 1, 0, 0, 2, 0, 0, 1, 0, 2, -1, -1, 1, -1, -1, -1, -1 }, { 1, 1, 1, 1, 1, 1, 0, 1, 1, 0, 0, 0, 3, -1, -1, 0, -1, -1, -1, -1 }, { 1, 1, 1, 1, 1, 1, 0, 0, 1, 1, 0, 0, 4, -1, -1, 0, -1, -1, -1, -1 }, { 1, 1, 1, 1, 1, 1, 0, 0, 1, 1, 0, 0, 4, -1, -1, 0, -1, -1, -1, -1 } };
+    public static readonly string[] SERRILHADO = { "Desligado", "FXAA", "MSAA 2x", "MSAA 4x", "MSAA 8x" };
     public static string Texto(string s, string k, string padrao)
     {
         // Values longer than the buffer come back cut short, the default is returned when the key
@@ -348,6 +349,11 @@ public static class ConfigJogo
         if (chave == "ArvoresNovas") return p >= 1 ? 1 : 0;
         int i = Array.IndexOf(K_NOME, chave);
         return i >= 0 ? K_PERFIL[p, i] : -1;
+    }
+    public static int Serrilhado
+    {
+        get { if (Int("MuGrafico", "FXAA", 0) != 0) return 1; int a = Int("MuGrafico", "MSAA", -1); if (a < 0) a = Int("JalvaTo", "MSAA", 4); return a >= 8 ? 4 : a >= 4 ? 3 : a >= 2 ? 2 : 0; }
+        set { Gravar("MuGrafico", "FXAA", value == 1 ? "1" : "0"); Gravar("MuGrafico", "MSAA", value == 4 ? "8" : value == 3 ? "4" : value == 2 ? "2" : "0"); }
     }
     // servidor/porta gravados no Data\Configs\Configs.xtm
     public static KeyValuePair<string, int> ServidorDoJogo(string pasta)

@@ -101,7 +101,7 @@ public static class Instalacao
         if ((pasta + Path.DirectorySeparatorChar).StartsWith(raiz, StringComparison.OrdinalIgnoreCase) ||
             File.Exists(Path.Combine(pasta, "..", "manifest.sig")))
         {
-            throw new InvalidOperationException(L.T("Escolha uma pasta fora do pacote de instalação."));
+            throw L.Nosso(new InvalidOperationException(L.T("Escolha uma pasta fora do pacote de instalação.")));
         }
 
         return pasta;
@@ -214,7 +214,7 @@ public static class Instalacao
     {
         if (!EhInstalacao(pasta))
         {
-            throw new InvalidOperationException(L.F("Esta pasta não é uma instalação do MU Traves:\n{0}", pasta));
+            throw L.Nosso(new InvalidOperationException(L.F("Esta pasta não é uma instalação do MU Traves:\n{0}", pasta)));
         }
 
         string[] atalhos = { AtalhoMesa, AtalhoMenu };

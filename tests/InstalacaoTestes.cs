@@ -88,4 +88,19 @@ public class InstalacaoTestes
         Assert.Equal(2, Pacote.Rodar(exe, "/desinstalar /silencioso \"/pasta=" + outra + "\"", home));
         Assert.True(File.Exists(Path.Combine(outra, "meu.txt")));
     }
+
+    [Fact]
+    public void AjustaUsaSubpastaERecusaOPacote()
+    {
+        string home = Pacote.Temp(), nova = Path.Combine(home, "nova"), cheia = Path.Combine(home, "cheia"), jogo = Path.Combine(home, "jogo");
+        Pacote.Escrever(cheia, "meu.txt", "meu");
+        Pacote.Escrever(jogo, "launcher_cache.txt", "");
+        Assert.Equal(nova, Instalacao.Ajusta(" \"" + nova + "/\" "));
+        Assert.Equal(Path.Combine(cheia, "MU Traves"), Instalacao.Ajusta(cheia));
+        Assert.Equal(jogo, Instalacao.Ajusta(jogo));
+        var e = Assert.Throws<InvalidOperationException>(() => Instalacao.Ajusta(Path.Combine(Pacote.Bin, "MU")));
+        Assert.Equal(L.T("Escolha uma pasta fora do pacote de instalação."), L.Erro(e));
+        e = Assert.Throws<InvalidOperationException>(() => Instalacao.Desinstalar(cheia, (t, f, n) => { }));
+        Assert.Equal(L.F("Esta pasta não é uma instalação do MU Traves:\n{0}", cheia), L.Erro(e));
+    }
 }

@@ -266,11 +266,11 @@ internal static class ProgramaInstalador {
                 string copia = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "MuTraves_Desinstalar_" + DateTime.Now.Ticks + ".exe");
                 System.IO.File.Copy(exe, copia);
                 // The original switches are quoted and passed on, except /pasta=, which is
-                // replaced by the resolved folder plus /temporario so the copy does not relaunch
-                // again.
+                // replaced by the resolved folder (trailing backslashes doubled so they don't
+                // escape the closing quote) plus /temporario so the copy does not relaunch again.
                 var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(copia,
                     string.Join(" ", System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(args, x => !x.StartsWith("/pasta=", StringComparison.OrdinalIgnoreCase)), x => "\"" + x + "\""))
-                    + " \"/pasta=" + pasta + "\" /temporario"));
+                    + " \"/pasta=" + pasta + new string('\\', pasta.Length - pasta.TrimEnd('\\').Length) + "\" /temporario"));
                 // In silent mode the copy's exit code becomes this process's code; otherwise this
                 // process exits at once with 0.
                 if (silencioso) { p.WaitForExit(); return p.ExitCode; }

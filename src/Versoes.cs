@@ -1,27 +1,5 @@
 using System;
 
-public static class Versao
-{
-    // Versão do launcher
-    public const string Launcher = "1.3.0";
-
-    // '1.2.6' < '1.2.10'? Comparado numero a numero (string nao serve)
-    public static bool Menor(string a, string b)
-    {
-        string[] x = a.Split('.'), y = b.Split('.');
-        for (int i = 0; i < Math.Max(x.Length, y.Length); i++)
-        {
-            int p = i < x.Length ? int.Parse(x[i]) : 0, q = i < y.Length ? int.Parse(y[i]) : 0;
-            if (p != q)
-            {
-                return p < q;
-            }
-        }
-
-        return false;
-    }
-}
-
 // Tamanhos e tempos legiveis para a barra de progresso
 public static class Formata
 {

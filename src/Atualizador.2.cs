@@ -497,7 +497,8 @@ public sealed class Atualizador
         if (r.StatusCode != HttpStatusCode.PartialContent)
         {
             // Servidor devolveu o arquivo inteiro: anda ate o ponto pedido.
-            Pular(s, ini, new byte[64 * 1024]);
+            try { Pular(s, ini, new byte[64 * 1024]); }
+            catch { r.Close(); throw; }
         }
 
         return s;

@@ -543,7 +543,9 @@ public sealed class Atualizador {
         Stream corpo = resp.GetResponseStream();
         // A server that ignores the range answers 200 with the whole pack, so the first ini bytes
         // are read and dropped to reach the same position.
-        if (resp.StatusCode != HttpStatusCode.PartialContent) Pular(corpo, ini, new byte[1 << 16]);
+        // If that read fails, the response is closed so its pooled connection is released.
+        try { if (resp.StatusCode != HttpStatusCode.PartialContent) Pular(corpo, ini, new byte[1 << 16]); }
+        catch { resp.Close(); throw; }
         return corpo;
     }
 

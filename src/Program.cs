@@ -133,8 +133,9 @@ public static class ConfigJogo
     public static int Fps
     {
         // Empty or "monitor" gives 0. A number is looked up by its text in FPS_CHAVE, so "144"
-        // gives 3 and "0" gives 5. Text that fails to parse or is negative gives 0.
-        get { var t = Texto("JalvaTo", "MaxFPS", "monitor"); if (t.Length == 0 || t.StartsWith("monitor", StringComparison.OrdinalIgnoreCase)) return 0; int v; return int.TryParse(t, out v) && v >= 0 ? Array.IndexOf(FPS_CHAVE, v.ToString()) : 0; }
+        // gives 3 and "0" gives 5. Text that fails to parse, is negative or isn't in
+        // the table gives 0.
+        get { var t = Texto("JalvaTo", "MaxFPS", "monitor"); if (t.Length == 0 || t.StartsWith("monitor", StringComparison.OrdinalIgnoreCase)) return 0; int v; return int.TryParse(t, out v) && v >= 0 ? Math.Max(0, Array.IndexOf(FPS_CHAVE, v.ToString())) : 0; }
         // The value indexes FPS_CHAVE directly and must lie in 0..5.
         set { Gravar("JalvaTo", "MaxFPS", FPS_CHAVE[value]); }
     }

@@ -133,7 +133,7 @@ public static class ConfigJogo
     }
     public static int Fps
     {
-        get { string v = Texto("JalvaTo", "MaxFPS", "monitor"); int n; return v.Length == 0 || v.StartsWith("monitor", StringComparison.OrdinalIgnoreCase) ? 0 : int.TryParse(v, out n) && n >= 0 ? Array.IndexOf(FPS_CHAVE, n.ToString()) : 0; }
+        get { string v = Texto("JalvaTo", "MaxFPS", "monitor"); int n; return v.Length == 0 || v.StartsWith("monitor", StringComparison.OrdinalIgnoreCase) ? 0 : int.TryParse(v, out n) && n >= 0 ? Math.Max(0, Array.IndexOf(FPS_CHAVE, n.ToString())) : 0; }
         set { Gravar("JalvaTo", "MaxFPS", FPS_CHAVE[value]); }
     }
     /// <summary>O perfil persistido: 0 personalizado, 1..4 o pacote.</summary>

@@ -16,7 +16,7 @@ public class TextosTestes : IDisposable
     // os textos literais passados a L.T/L.F (e T/F dentro de L) nos fontes do build
     static IEnumerable<string> Literais()
     {
-        var fora = new[] { "Atualizador.2.cs", "manifest.2.cs", "fmt.cs", "Versao.cs" };
+        var fora = new[] { "Atualizador.2.cs", "manifest.2.cs", "fmt.cs" };
         foreach (string arq in Directory.GetFiles(Path.Combine(Pacote.Raiz, "src"), "*.cs").Where(a => !fora.Contains(Path.GetFileName(a))))
         {
             string s = File.ReadAllText(arq);

@@ -256,7 +256,7 @@ public sealed class Atualizador {
     }
 
     // ------------------------------------------------------------------
-    /// Onde o item fica no departamento do jogo.
+    /// Onde o item fica na pasta do jogo.
     private string Local(ItemManifest it) {
         return Path.Combine(Destino, it.Caminho.Replace('/', '\\'));
     }
@@ -276,7 +276,7 @@ public sealed class Atualizador {
     /// Há stream já baixado na espera do HD?
     public bool HdNaEspera { get { return Directory.Exists(Path.Combine(Espera, "hd")); } }
 
-    /// Confere o que já está no departamento. O que falta vai em `bytes` (rede).
+    /// Confere o que já está na pasta do jogo. O que falta vai em `bytes` (rede).
     public List<ItemManifest> Conferir(Manifest m, Progresso p, out long bytes) {
         // Reloaded on every check so entries follow the file on disk; prontoPorHash starts empty
         // each round.
@@ -399,10 +399,10 @@ public sealed class Atualizador {
             int fim = j + 1;                      // grupos do mesmo pacote quase colados
             while (fim < grupos.Count && grupos[fim][0].Pacote == grupos[j][0].Pacote) {
                 long limite = grupos[fim - 1][0].Deslocamento + grupos[fim - 1][0].Transporte;
-                long ini_ = grupos[fim][0].Deslocamento;
+                long vaiComecar = grupos[fim][0].Deslocamento;
                 // Stops on overlap or a gap over 1 MiB; a previous group at 1000 with transport
                 // 500 ends at 1500, so a next one at 1600 joins and one at 1400 does not.
-                if (ini_ < limite || ini_ - limite > (1 << 20)) break;
+                if (vaiComecar < limite || vaiComecar - limite > (1 << 20)) break;
                 fim++;
             }
 
@@ -414,12 +414,12 @@ public sealed class Atualizador {
             // over.
             if (n >= ini.Transporte) { File.Delete(obj); n = 0; }
             else if (n > 0) { Retomadas++; Log("retomando " + ini.Caminho + " a partir de " + n + " bytes"); }
-            ItemManifest fim_ = grupos[fim - 1][0];
+            ItemManifest ultimo = grupos[fim - 1][0];
 
             try {
                 // One request spans from the resume point to the end of the last merged group.
                 using (Stream rs = AbrirTrecho(ini.Pacote, ini.Deslocamento + n,
-                                                       fim_.Deslocamento + fim_.Transporte - 1)) {
+                                                       ultimo.Deslocamento + ultimo.Transporte - 1)) {
                     long lido = ini.Deslocamento + n;
                     byte[] buf = new byte[1 << 16];
                     for (int k = j; k < fim; k++) {
@@ -615,7 +615,7 @@ public sealed class Atualizador {
         });
     }
 
-    /// Move o que foi baixado com o jogo fechado para o departamento.
+    /// Move o que foi baixado com o jogo fechado para a pasta do jogo.
     public int EntrarHd(Manifest m) {
         if (!cacheLido) CarregarCache(); // ler aqui pra nunca gravar cache vazio por cima do populado pela conferencia
         // The marker is written before any move and deleted only after all of them, so
@@ -634,7 +634,7 @@ public sealed class Atualizador {
             cache.Remove(ChaveEspera(it));
             movidos++;
         }
-        SalvarCache(); // o cache reflete o que agora está no departamento
+        SalvarCache(); // o cache reflete o que agora está na pasta do jogo
         // Cleanup failures are ignored; the moves are already done.
         try { Directory.Delete(Path.Combine(Espera, "hd"), true); File.Delete(MarcaHdPronto); } catch { }
         return movidos;

@@ -85,9 +85,7 @@ public static class Instalacao
     /// </summary>
     public static string Ajusta(string pasta)
     {
-        string full = Path.GetFullPath(pasta.Trim().Trim('"'));
-
-        pasta = full.TrimEnd(Path.DirectorySeparatorChar);
+        pasta = Path.GetFullPath(pasta.Trim().Trim('"')).TrimEnd(Path.DirectorySeparatorChar);
 
         bool ja = EhInstalacao(pasta) || File.Exists(Path.Combine(pasta, "launcher_cache.txt"));
 

@@ -59,7 +59,7 @@ public class JanelaBase : Form
         {
             Shown += delegate
             {
-                System.Windows.Forms.Timer t = new System.Windows.Forms.Timer();
+                Timer t = new Timer();
                 t.Interval = CapturaMs;
                 t.Tick += delegate
                 {
@@ -67,7 +67,7 @@ public class JanelaBase : Form
                     using (Bitmap bmp = new Bitmap(ClientSize.Width, ClientSize.Height))
                     {
                         DrawToBitmap(bmp, ClientRectangle);
-                        bmp.Save(Captura, System.Drawing.Imaging.ImageFormat.Png);
+                        bmp.Save(Captura, ImageFormat.Png);
                     }
                     Close();
                 };
@@ -216,7 +216,7 @@ public class JanelaBase : Form
         }
 
         // brilho azul suave no canto superior direito
-        using (System.Drawing.Drawing2D.GraphicsPath halo = new System.Drawing.Drawing2D.GraphicsPath())
+        using (GraphicsPath halo = new GraphicsPath())
         {
             halo.AddEllipse(r.Width * 0.55f, -r.Height * 0.6f, r.Width * 0.90f, r.Height * 1.1f);
             using (PathGradientBrush pgb = new PathGradientBrush(halo))

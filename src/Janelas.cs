@@ -8,6 +8,7 @@
  * exit code.
  */
 using System;
+using System.Linq;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
@@ -260,7 +261,7 @@ internal static class ProgramaInstalador {
             if (pasta == null) pasta = aqui;
             // Relaunch only when this is not already the temporary copy and it runs from inside
             // the target folder, compared case-insensitively with trailing backslashes removed.
-            if (!System.Linq.Enumerable.Contains(args, "/temporario")
+            if (!args.Contains("/temporario")
                 && aqui.TrimEnd('\\').Equals(System.IO.Path.GetFullPath(pasta).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) {
                 // Ticks keep the copy's name unique in the temp folder.
                 string copia = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "MuTraves_Desinstalar_" + DateTime.Now.Ticks + ".exe");
@@ -269,7 +270,7 @@ internal static class ProgramaInstalador {
                 // replaced by the resolved folder (trailing backslashes doubled so they don't
                 // escape the closing quote) plus /temporario so the copy does not relaunch again.
                 var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(copia,
-                    string.Join(" ", System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(args, x => !x.StartsWith("/pasta=", StringComparison.OrdinalIgnoreCase)), x => "\"" + x + "\""))
+                    string.Join(" ", args.Where(x => !x.StartsWith("/pasta=", StringComparison.OrdinalIgnoreCase)).Select(x => "\"" + x + "\""))
                     + " \"/pasta=" + pasta + new string('\\', pasta.Length - pasta.TrimEnd('\\').Length) + "\" /temporario"));
                 // In silent mode the copy's exit code becomes this process's code; otherwise this
                 // process exits at once with 0.
@@ -311,7 +312,7 @@ internal static class ProgramaInstalador {
             }
         }
         // a copia do /temporario apaga o exe dela e a pasta que ficou pra tras
-        if (System.Linq.Enumerable.Contains(args, "/temporario")) {
+        if (args.Contains("/temporario")) {
             // Only a successful uninstall also removes Desinstalar.exe and the folder; rmdir
             // without /s removes the folder only if it is already empty.
             string cleanup = (desinstalar && cod == 0)

@@ -45,7 +45,7 @@ public sealed class Manifest
             // unsigned or altered list is parsed.
             if (assinatura == null || !r.VerifyData(dados, assinatura, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) throw L.Nosso(new InvalidDataException(L.T("A lista de arquivos do servidor não tem assinatura válida.")));
         }
-        var m = new Manifest { };
+        var m = new Manifest();
         var txt = Encoding.UTF8.GetString(dados);
         foreach (var linha in txt.Split('\n'))
         {
